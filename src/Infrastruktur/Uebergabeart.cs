@@ -1,0 +1,14 @@
+/*
+ * Lists the three outcomes of handing an exported invoice to e-mail.
+ */
+using ERechnung.Data;
+
+namespace ERechnung.App.Infrastruktur;
+
+/// <summary>Übergabeart einer exportierten Rechnung an die E-Mail.</summary>
+public enum Uebergabeart
+{
+    Mapi,
+    Abgebrochen,
+    Ersatzweg
+}
