@@ -1,7 +1,6 @@
 /*
  * Lists the three outcomes of handing an exported invoice to e-mail.
  */
-using ERechnung.Data;
 
 namespace ERechnung.App.Infrastruktur;
 

@@ -4,7 +4,6 @@
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ERechnung.Client;
 
 namespace ERechnung.App.ViewModels;
 

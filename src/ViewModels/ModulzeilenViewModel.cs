@@ -7,7 +7,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using ERechnung.Anwendung.ViewModels;
 using ERechnung.Core.Lizenzierung;
 
 namespace ERechnung.App.ViewModels;

@@ -1,5 +1,5 @@
 /*
- * View models for customer, article and VAT-rate master data, built on the generic
+ * View models for customer, article, VAT-rate and own company master data, built on the generic
  * StammdatenViewModel<T> and filling its hooks: a description text per entry, defaults for new
  * entries, choice lists loaded with the data, and a CSV target with export. Customers add an
  * optional automatic customer number, a command to fetch the next number and a dated address
@@ -155,4 +155,12 @@ public partial class SteuersaetzeViewModel : StammdatenViewModel<Steuersatz>
         Pruefung = s is null ? ""
             : string.Join("\n", Core.Berechnung.Steuerpruefung.PruefeSteuersatz(s)
                 .Select(m => Anzeige.Text(m.Schwere) + ": " + m.Text));
+}
+
+/// <summary>Die eigene Firma; die erste gespeicherte ist die, für die Lizenz und Rückmeldung gelten.</summary>
+public class FirmenViewModel : StammdatenViewModel<Firma>
+{
+    public FirmenViewModel(IDatenzugriff daten) : base(daten) { }
+    public override string Titel => "Firma";
+    protected override string Beschreibung(Firma f) => $"{f.Name} {f.Ort}";
 }
