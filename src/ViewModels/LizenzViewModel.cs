@@ -29,11 +29,11 @@ public partial class LizenzViewModel : ObservableObject, ISeite
     /// The main view model provides the data access, the tab list and the license hint of the main
     /// window.
     /// </summary>
-    private readonly HauptViewModel ux;
+    private readonly HauptViewModel _haupt;
 
     public LizenzViewModel(HauptViewModel haupt)
     {
-        ux = haupt;
+        _haupt = haupt;
         // This is fixed display text only; the amounts in the price overview come from
         // Preisliste.Jahrespreis, not from this string.
         Preisliste_Text = "Preisliste (Stand 06.12.2026, netto pro Jahr zzgl. 19 % USt.): " +
@@ -48,7 +48,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
     /// It is read through the main view model on every access, so a data access that is swapped
     /// there is picked up here.
     /// </summary>
-    private ERechnung.Anwendung.IDatenzugriff Daten => ux.Daten;
+    private ERechnung.Anwendung.IDatenzugriff Daten => _haupt.Daten;
 
     /// <summary>Der Text der Preisliste.</summary>
     public string Preisliste_Text { get; }
@@ -372,7 +372,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
             });
 
         // Den Lizenzhinweis im Hauptfenster aktualisieren.
-        ux.LizenzhinweisSetzen(s);
+        _haupt.LizenzhinweisSetzen(s);
 
         // Bestellung vorbereiten.
         var stand = s;
@@ -400,7 +400,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
             await LadenAsync();
             Meldung.Info(stand.Onlinehinweis ?? (stand.Zustand == Lizenzzustand.OnlineGesperrt
                 ? stand.Text : "Online-Abgleich erfolgreich.\n" + stand.Text));
-        })) ux.Tabliste.BereicheVeraltet(t => t.Inhalt is not LizenzViewModel);
+        })) _haupt.Tabliste.BereicheVeraltet(t => t.Inhalt is not LizenzViewModel);
     }
 
     /// <summary>
@@ -420,7 +420,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
             var stand = await Daten.LizenzOnlineAbgleichenAsync(freigeben: true);
             await LadenAsync();
             Meldung.Info(stand.Onlinehinweis ?? "Die Lizenz ist auf diesem Rechner freigegeben.");
-        })) ux.Tabliste.BereicheVeraltet(t => t.Inhalt is not LizenzViewModel);
+        })) _haupt.Tabliste.BereicheVeraltet(t => t.Inhalt is not LizenzViewModel);
     }
 
     /// <summary>Das Kundencenter des Anbieters öffnen.</summary>
@@ -445,7 +445,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
             Schluessel = "";
             await LadenAsync();
             Meldung.Info("Lizenz eingespielt:\n" + stand.Text);
-        })) ux.Tabliste.BereicheVeraltet(t => t.Inhalt is not LizenzViewModel);
+        })) _haupt.Tabliste.BereicheVeraltet(t => t.Inhalt is not LizenzViewModel);
     }
 
     [RelayCommand]

@@ -27,7 +27,7 @@ public partial class RueckmeldungViewModel : ObservableObject, ISeite
     /// <summary>
     /// The main view model; data access is read through it on every use via the Daten property.
     /// </summary>
-    private HauptViewModel vl;
+    private HauptViewModel _haupt;
 
     [ObservableProperty] private Ticketartwahl _art;
     [ObservableProperty] private string _betreff;
@@ -44,7 +44,7 @@ public partial class RueckmeldungViewModel : ObservableObject, ISeite
 
     public RueckmeldungViewModel(HauptViewModel haupt)
     {
-        vl = haupt;
+        _haupt = haupt;
         // The order matters: the first entry (bug report) becomes the preselected kind in
         // LadenAsync.
         Arten = new[]
@@ -65,7 +65,7 @@ public partial class RueckmeldungViewModel : ObservableObject, ISeite
         _technikText = "";
     }
 
-    private IDatenzugriff Daten => vl.Daten;
+    private IDatenzugriff Daten => _haupt.Daten;
     public IReadOnlyList<Ticketartwahl> Arten { get; }
 
     public async Task LadenAsync()
