@@ -36,7 +36,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
         _haupt = haupt;
         // This is fixed display text only; the amounts in the price overview come from
         // Preisliste.Jahrespreis, not from this string.
-        Preisliste_Text = "Preisliste (Stand 06.12.2026, netto pro Jahr zzgl. 19 % USt.): " +
+        Preislistentext = "Preisliste (Stand 06.12.2026, netto pro Jahr zzgl. 19 % USt.): " +
                           "Basis 40 € · Mahnwesen & Offene Posten 16 € · " +
                           "Abo-Rechnungen 12 € · Komplettpaket 60 € statt " +
                           "68 € · " +
@@ -51,7 +51,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
     private ERechnung.Anwendung.IDatenzugriff Daten => _haupt.Daten;
 
     /// <summary>Der Text der Preisliste.</summary>
-    public string Preisliste_Text { get; }
+    public string Preislistentext { get; }
 
     /// <summary>
     /// Both fields stay null until the first BestellungVorbereiten call at the end of LadenAsync,
