@@ -365,8 +365,8 @@ public partial class LizenzViewModel : ObservableObject, ISeite
             ?? (s.Zustand switch
             {
                 Lizenzzustand.OnlineGesperrt => s.Text,
-                Lizenzzustand.Lizenziert when s.TageOhneAbgleich is { } t2 =>
-                    t2 == 0 ? "Online geprüft: heute." : $"Zuletzt online geprüft vor {t2} Tag(en) – ohne Abgleich " +
+                Lizenzzustand.Lizenziert when s.TageOhneAbgleich is { } tage =>
+                    tage == 0 ? "Online geprüft: heute." : $"Zuletzt online geprüft vor {tage} Tag(en) – ohne Abgleich " +
                       "höchstens 7 Tage.",
                 _ => "Online-Abgleich beim Start, höchstens einmal täglich."
             });
@@ -375,12 +375,11 @@ public partial class LizenzViewModel : ObservableObject, ISeite
         _haupt.LizenzhinweisSetzen(s);
 
         // Bestellung vorbereiten.
-        var stand = s;
         // The company is loaded after the state and the order form is prepared from both, so every
         // reload, including after sync, release or import, resets the module choice and the
         // workplaces.
         var firma = await Daten.FirmaAsync();
-        BestellungVorbereiten(stand, firma);
+        BestellungVorbereiten(s, firma);
     }
 
     /// <summary>

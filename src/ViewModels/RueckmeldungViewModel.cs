@@ -90,7 +90,7 @@ public partial class RueckmeldungViewModel : ObservableObject, ISeite
     {
         // Blank name, email or company become null through Leer; the four technical values are
         // null unless TechnikMitsenden is set.
-        var anfrage = new Ticketanfrage(Art.Art, Betreff!.Trim(), Text!.Trim(), Leer(Name), Leer(Email), Leer(_firma),
+        var anfrage = new Ticketanfrage(Art.Art, Betreff.Trim(), Text.Trim(), Leer(Name), Leer(Email), Leer(_firma),
             TechnikMitsenden ? Version : null, TechnikMitsenden ? _installationsnummer : null,
             TechnikMitsenden ? _lizenznummer : null, TechnikMitsenden ? Betriebssystem : null);
         // Pruefen returns an error text or null; with an error nothing is sent.
